@@ -14,10 +14,14 @@ namespace BridaNix.Client
         private readonly TextBox _urlBox = new TextBox();
         private readonly TextBox _noteBox = new TextBox();
 
+        // Save writes into this entry, so the caller's list sees the edit in place.
+        private readonly ServerAddress _existing;
+
         public ServerAddress Value { get; private set; }
 
         public AddressDialog(ServerAddress existing)
         {
+            _existing = existing;
             Text = existing == null ? "添加服务器地址" : "编辑服务器地址";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
@@ -75,7 +79,10 @@ namespace BridaNix.Client
             // A blank name falls back to the normalized address, so every saved entry has a
             // display name.
             string nm = string.IsNullOrWhiteSpace(_nameBox.Text) ? norm : _nameBox.Text.Trim();
-            Value = new ServerAddress { Name = nm, Url = norm, Note = _noteBox.Text.Trim() };
+            Value = _existing ?? new ServerAddress();
+            Value.Name = nm;
+            Value.Url = norm;
+            Value.Note = _noteBox.Text.Trim();
             return true;
         }
     }
