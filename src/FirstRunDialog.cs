@@ -10,13 +10,11 @@ namespace BridaNix.Client
     /// </summary>
     internal class FirstRunDialog : Form
     {
-        /// <summary>
-        /// The name box is never read back; the caller always stores the entry under a fixed name.
-        /// </summary>
         private readonly TextBox _nameBox = new TextBox();
         private readonly TextBox _urlBox = new TextBox();
 
         public string ResultUrl { get; private set; }
+        public string ResultName { get; private set; }
 
         public FirstRunDialog()
         {
@@ -93,8 +91,8 @@ namespace BridaNix.Client
 
         private bool Accept()
         {
-            // ResultUrl is only set once Normalize succeeds, so an OK result always carries a
-            // normalized address.
+            // ResultUrl and ResultName are only set once Normalize succeeds, so an OK result always
+            // carries a normalized address.
             var url = AddressStore.Normalize(_urlBox.Text, out var error);
             if (url == null)
             {
@@ -104,6 +102,8 @@ namespace BridaNix.Client
             }
 
             ResultUrl = url;
+            // A blank name falls back to the normalized address, as in AddressDialog.
+            ResultName = string.IsNullOrWhiteSpace(_nameBox.Text) ? url : _nameBox.Text.Trim();
             return true;
         }
     }

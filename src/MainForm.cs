@@ -99,7 +99,7 @@ namespace BridaNix.Client
                 {
                     // Inserts the first address and selects it; if the browser is already up,
                     // selection triggers navigation through OnAddressSelected.
-                    var addr = new ServerAddress { Name = "mivoria", Url = dlg.ResultUrl, Note = "" };
+                    var addr = new ServerAddress { Name = dlg.ResultName, Url = dlg.ResultUrl, Note = "" };
                     _addresses.Add(addr);
                     AddressStore.Save(_addresses);
                     RefreshList();
