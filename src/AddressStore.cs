@@ -97,8 +97,8 @@ namespace BridaNix.Client
                 return null;
             }
 
-            if (!text.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
-                !text.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            // Only an address without any scheme gets http://, so another scheme is refused below.
+            if (!text.Contains("://"))
             {
                 text = "http://" + text;
             }
