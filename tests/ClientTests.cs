@@ -33,7 +33,7 @@ namespace BridaNix.Client.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_home, "data"));
-            typeof(ClientSettings).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            ForgetCachedSettings();
             MainForm.StartupUrl = null;
             _server.Pages["/"] = (200, "erp home");
         }
@@ -319,17 +319,19 @@ namespace BridaNix.Client.Tests
         public async Task VersionChecker_ReportsOnlyANewerVersion()
         {
             var current = "1.9.5";
+            async Task<bool> HasUpdate(int status, string json)
+            {
+                _server.Pages["/client-version.json"] = (status, json);
+                return (await VersionChecker.CheckAsync(_server.Url, current)).hasUpdate;
+            }
+
             _server.Pages["/client-version.json"] = (200, "{\"version\":\"1.10.0\",\"url\":\"u\",\"notes\":\"n\"}");
             Assert.Equal((true, "1.10.0", "u", "n"), await VersionChecker.CheckAsync(_server.Url, current));
 
-            _server.Pages["/client-version.json"] = (200, "{\"version\":\"1.9.5\"}");
-            Assert.False((await VersionChecker.CheckAsync(_server.Url, current)).hasUpdate);
-            _server.Pages["/client-version.json"] = (200, "{\"version\":\"1.9.4.1\"}");
-            Assert.False((await VersionChecker.CheckAsync(_server.Url, current)).hasUpdate);
-            _server.Pages["/client-version.json"] = (500, "{\"version\":\"2.0.0\"}");
-            Assert.False((await VersionChecker.CheckAsync(_server.Url, current)).hasUpdate);
-            _server.Pages["/client-version.json"] = (200, "{\"version\":");
-            Assert.False((await VersionChecker.CheckAsync(_server.Url, current)).hasUpdate);
+            Assert.False(await HasUpdate(200, "{\"version\":\"1.9.5\"}"));
+            Assert.False(await HasUpdate(200, "{\"version\":\"1.9.4.1\"}"));
+            Assert.False(await HasUpdate(500, "{\"version\":\"2.0.0\"}"));
+            Assert.False(await HasUpdate(200, "{\"version\":"));
             Assert.False((await VersionChecker.CheckAsync("http://127.0.0.1:" + Server.FreePort(), current)).hasUpdate);
             Assert.False(VersionChecker.IsNewer("2.0.rc1", current));
         }
@@ -343,7 +345,7 @@ namespace BridaNix.Client.Tests
 
             form.ClientSize = new System.Drawing.Size(1100, 750);
             form.Close();
-            typeof(ClientSettings).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            ForgetCachedSettings();
             Assert.Equal((1100, 750), (ClientSettings.Current.WindowWidth, ClientSettings.Current.WindowHeight));
         });
 
@@ -406,6 +408,10 @@ namespace BridaNix.Client.Tests
             done.Wait();
             error?.Throw();
         }
+
+        // Drops the cached ClientSettings.Current, so the next read comes from settings.json.
+        private static void ForgetCachedSettings() =>
+            typeof(ClientSettings).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         private static MainForm Open()
         {
