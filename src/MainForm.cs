@@ -269,6 +269,10 @@ namespace BridaNix.Client
                     {
                         SetStatus("页面加载失败：" + e.WebErrorStatus.ToString());
                     }
+                    else
+                    {
+                        SetStatus("就绪");
+                    }
                 };
 
                 // 在默认浏览器里打开新窗口（比如报表导出下载）

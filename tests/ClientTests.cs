@@ -248,9 +248,10 @@ namespace BridaNix.Client.Tests
         {
             AddressStore.Save(new List<ServerAddress> { new ServerAddress { Name = "a", Url = _server.Url } });
             var form = Open();
+            Assert.Equal("正在打开 " + _server.Url + " ...", Status(form));
             var web = Field<Control>(form, "_webView");
             WaitFor(() => web.Text == "erp home");
-            Assert.Equal("正在打开 " + _server.Url + " ...", Status(form));
+            Assert.Equal("就绪", Status(form));
 
             _server.Pages["/"] = (200, "erp home 2");
             Find<Button>(form, "刷新").PerformClick();
