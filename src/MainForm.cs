@@ -124,12 +124,11 @@ namespace BridaNix.Client
             if (cur == null) return;
             if (ClientSettings.Current.UpdateNoticeDismissed) return;
 
-            // force is used only as extra message text, it does not block the app.
-            var (has, remote, downloadUrl, force) = await VersionChecker.CheckAsync(cur.Url, AppVersion);
+            var (has, remote, downloadUrl, notes) = await VersionChecker.CheckAsync(cur.Url, AppVersion);
             if (!has) return;
 
             var message = "服务器上的金珠云账系统已经更新到 " + remote + "，建议更新客户端。";
-            if (!string.IsNullOrWhiteSpace(force)) message += "\r\n\r\n" + force;
+            if (!string.IsNullOrWhiteSpace(notes)) message += "\r\n\r\n" + notes;
             if (!string.IsNullOrWhiteSpace(downloadUrl)) message += "\r\n\r\n下载地址：" + downloadUrl;
             message += "\r\n\r\n现在不再提醒？";
 
