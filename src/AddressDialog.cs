@@ -29,9 +29,9 @@ namespace BridaNix.Client
             ClientSize = new Size(460, 210);
             Font = new Font("Microsoft YaHei UI", 9F);
 
-            Label l1 = MakeLabel("名称", 20,24);
-            Label l2 = MakeLabel("地址", 20,60);
-            Label l3 = MakeLabel("备注", 20,96);
+            Label nameLabel = MakeLabel("名称", 20,24);
+            Label urlLabel = MakeLabel("地址", 20,60);
+            Label noteLabel = MakeLabel("备注", 20,96);
             _nameBox.SetBounds(90,20,340,24);
             _urlBox.SetBounds(90,56,340,24);
             _noteBox.SetBounds(90,92,340,24);
@@ -43,7 +43,7 @@ namespace BridaNix.Client
             ok.Click += (s,e)=> { if (Save()) { DialogResult = DialogResult.OK; Close(); } };
             cancel.Click += (s,e)=> { DialogResult = DialogResult.Cancel; Close(); };
 
-            Controls.AddRange(new Control[] { l1,l2,l3,_nameBox,_urlBox,_noteBox,hint,ok,cancel });
+            Controls.AddRange(new Control[] { nameLabel,urlLabel,noteLabel,_nameBox,_urlBox,_noteBox,hint,ok,cancel });
 
             if (existing != null)
             {
@@ -59,8 +59,8 @@ namespace BridaNix.Client
             }
         }
 
-        private static Label MakeLabel(string t, int x, int y) =>
-            new Label { Text = t, Bounds = new Rectangle(x, y + 4, 60, 20) };
+        private static Label MakeLabel(string text, int x, int y) =>
+            new Label { Text = text, Bounds = new Rectangle(x, y + 4, 60, 20) };
 
         /// <summary>
         /// Returns false and leaves Value unchanged when the address is rejected, showing the
@@ -78,9 +78,9 @@ namespace BridaNix.Client
             }
             // A blank name falls back to the normalized address, so every saved entry has a
             // display name.
-            string nm = string.IsNullOrWhiteSpace(_nameBox.Text) ? norm : _nameBox.Text.Trim();
+            string name = string.IsNullOrWhiteSpace(_nameBox.Text) ? norm : _nameBox.Text.Trim();
             Value = _existing ?? new ServerAddress();
-            Value.Name = nm;
+            Value.Name = name;
             Value.Url = norm;
             Value.Note = _noteBox.Text.Trim();
             return true;

@@ -83,10 +83,10 @@ namespace BridaNix.Client
             Shown += (s, e) => _urlBox.Focus();
         }
 
-        private static Label MakeLabel(string t, int x, int y)
+        private static Label MakeLabel(string text, int x, int y)
         {
             // Labels are shifted 4 px down to line up with the text boxes placed at the same y.
-            return new Label { Text = t, Bounds = new Rectangle(x, y + 4, 60, 20) };
+            return new Label { Text = text, Bounds = new Rectangle(x, y + 4, 60, 20) };
         }
 
         private bool Accept()
