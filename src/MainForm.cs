@@ -349,20 +349,20 @@ namespace BridaNix.Client
                 {
                     // Matching by normalized Url keeps a launch argument from adding a duplicate
                     // of a saved entry.
-                    var exist = _addresses.FirstOrDefault(a =>
+                    var entry = _addresses.FirstOrDefault(a =>
                         string.Equals(a.Url, norm, StringComparison.OrdinalIgnoreCase));
-                    if (exist == null)
+                    if (entry == null)
                     {
                         // The raw argument is kept as the display name, the normalized form as the
                         // Url.
-                        exist = new ServerAddress { Name = StartupUrl, Url = norm, Note = "来自启动参数" };
-                        _addresses.Add(exist);
+                        entry = new ServerAddress { Name = StartupUrl, Url = norm, Note = "来自启动参数" };
+                        _addresses.Add(entry);
                         AddressStore.Save(_addresses);
                     }
 
                     // IndexOf works because RefreshList adds items in _addresses order, so list
                     // and combo box indices stay aligned.
-                    var index = _addresses.IndexOf(exist);
+                    var index = _addresses.IndexOf(entry);
                     RefreshList();
                     if (index >= 0 && index < _comboBox.Items.Count)
                     {
